@@ -17,7 +17,8 @@ namespace RegAsm
             bool unregister = args.Contains("/unregister", StringComparer.OrdinalIgnoreCase);
             // The dll path as Windows writes it
             Assembly assembly = Assembly.LoadFrom(args.First(File.Exists).Replace('\\', Path.DirectorySeparatorChar));
-            foreach (Type type in assembly.GetExportedTypes().Where(t => t.IsClass && !t.IsAbstract && IsComVisible(t) && t.GetConstructor(Type.EmptyTypes) != null))
+            // Mono generates no GUID for a class that does not name one: such classes are left out
+            foreach (Type type in assembly.GetExportedTypes().Where(t => t.IsClass && !t.IsAbstract && IsComVisible(t) && t.GetConstructor(Type.EmptyTypes) != null && t.GUID != Guid.Empty))
             {
                 string classKey = @"CLSID\" + type.GUID.ToString("B");
                 if (unregister)

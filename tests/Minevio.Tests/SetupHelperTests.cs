@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Windows.Forms;
+using SetupHelper;
 using Xunit;
 
 namespace Minevio.Tests
@@ -32,6 +35,13 @@ namespace Minevio.Tests
             {
                 File.Copy(file, Path.Combine(Target, "IE", Path.GetFileName(file)));
             }
+        }
+
+        private Process StartFirefox()
+        {
+            string firefox = Path.Combine(Root, "firefox");
+            File.Copy("/bin/sleep", firefox);
+            return Process.Start(firefox, "60");
         }
 
         private string Setup(string arguments, int exitCode = 0)
@@ -90,9 +100,7 @@ namespace Minevio.Tests
             Assert.Contains("Usage: setuphelper.exe", Run("SetupHelper.exe", "ie=0 firefox=1 remove=0", "", 1));
 
             CreateFirefox();
-            string firefox = Path.Combine(Root, "firefox");
-            File.Copy("/bin/sleep", firefox);
-            using (Process running = Process.Start(firefox, "60"))
+            using (Process running = StartFirefox())
             {
                 try
                 {
@@ -103,6 +111,28 @@ namespace Minevio.Tests
                 {
                     running.Kill();
                 }
+            }
+        }
+
+        [Fact]
+        public void DialogWaitsUntilBrowsersAreClosed()
+        {
+            var dialog = new CloseRunningPrograms(false, false, true, false, false);
+            Assert.False(dialog.IsDialogRequired());
+            using (Process running = StartFirefox())
+            {
+                Assert.True(dialog.IsDialogRequired());
+                var results = new List<DialogResult>();
+                dialog.Shown += delegate
+                {
+                    dialog.AcceptButton.PerformClick(); // Retry while Firefox runs
+                    results.Add(dialog.DialogResult);
+                    running.Kill();
+                    running.WaitForExit();
+                    dialog.AcceptButton.PerformClick();
+                };
+                Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+                Assert.Equal(DialogResult.None, Assert.Single(results));
             }
         }
 
