@@ -51,15 +51,7 @@ namespace InternetExplorer
         {
             Unload();
             _document = new Document(url, new Window("page", _output));
-            object location = url;
-            if (NavigateComplete2 != null)
-            {
-                NavigateComplete2(this, ref location);
-            }
-            if (DocumentComplete != null)
-            {
-                DocumentComplete(this, ref location);
-            }
+            Complete(this, url);
         }
 
         // A frame of the page finishes loading
@@ -67,16 +59,22 @@ namespace InternetExplorer
         {
             var frame = new Browser(_output) { _document = new Document(url, new Window(url, _output)) };
             _frames[url] = frame;
+            Complete(frame, url);
+            return frame.Page;
+        }
+
+        // The tab's events for the tab itself or one of its frames
+        private void Complete(Browser browser, string url)
+        {
             object location = url;
             if (NavigateComplete2 != null)
             {
-                NavigateComplete2(frame, ref location);
+                NavigateComplete2(browser, ref location);
             }
             if (DocumentComplete != null)
             {
-                DocumentComplete(frame, ref location);
+                DocumentComplete(browser, ref location);
             }
-            return frame.Page;
         }
 
         public Window FindWindow(string name)

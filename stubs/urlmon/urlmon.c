@@ -16,9 +16,8 @@ typedef uint32_t (*ReleaseFn)(Unknown *);
 static const GUID IID_IUnknown = { 0x00000000, 0x0000, 0x0000, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
 static const GUID IID_IInternetSession = { 0x79eac9e7, 0xbaf9, 0x11ce, { 0x8c, 0x82, 0x00, 0xaa, 0x00, 0x4b, 0xa9, 0x0b } };
 
-/* The registered namespace: its name and class factory */
+/* The registered namespace's class factory */
 static Unknown *registered_factory;
-static uint16_t registered_protocol[128];
 
 static HRESULT session_query_interface(Unknown *self, const GUID *riid, void **object)
 {
@@ -36,14 +35,10 @@ static uint32_t session_release(Unknown *self) { return 1; }
 static HRESULT session_register_name_space(Unknown *self, Unknown *factory, const GUID *clsid, const uint16_t *protocol,
                                            uint32_t pattern_count, const uint16_t **patterns, uint32_t reserved)
 {
-    size_t i;
     ((AddRefFn)factory->vtbl[1])(factory);
     if (registered_factory)
         ((ReleaseFn)registered_factory->vtbl[2])(registered_factory);
     registered_factory = factory;
-    for (i = 0; protocol[i] && i < 127; i++)
-        registered_protocol[i] = protocol[i];
-    registered_protocol[i] = 0;
     return S_OK;
 }
 
