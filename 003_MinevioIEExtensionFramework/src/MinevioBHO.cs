@@ -951,6 +951,10 @@ namespace Minevio.IEExtensionFramework
                     {
                         responseCallback(null);
                     }
+                    catch (Exception)
+                    {
+                        // nothing may escape to the thread pool, it would end the browser
+                    }
 
                 }, null);
 

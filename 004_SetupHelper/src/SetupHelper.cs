@@ -183,7 +183,7 @@ namespace SetupHelper
 
 		private string EncodeJavaScriptString (string text)
 		{
-			return "\"" + text.Replace ("\"", "\\\"") + "\"";
+			return "\"" + text.Replace ("\\", "\\\\").Replace ("\"", "\\\"") + "\"";
 		}
 
 		private string GetQualifiedPath (string path)

@@ -16,6 +16,7 @@ namespace Minevio.Tests
         public void Dispose()
         {
             Directory.Delete(_path, true);
+            File.Delete(_path + ".html");
         }
 
         // urlmon's side: the sink that the protocol reports to
@@ -69,6 +70,10 @@ namespace Minevio.Tests
 
             Assert.Equal(unchecked((int)0x800C0005), protocol.Start("ext-c21f6d906844484d://resource/missing.js", this, null, 0, IntPtr.Zero));
             Assert.Equal(unchecked((int)0x800C0005), protocol.Start("ext-0000000000000000://content/pages/options%20page.html", this, null, 0, IntPtr.Zero));
+
+            // Nothing outside the extension path is served
+            File.WriteAllText(_path + ".html", "<html>outside</html>");
+            Assert.Equal(unchecked((int)0x800C0005), protocol.Start("ext-c21f6d906844484d://content/pages/..%2F..%2F" + Path.GetFileName(_path) + ".html", this, null, 0, IntPtr.Zero));
         }
     }
 }

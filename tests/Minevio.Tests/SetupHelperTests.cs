@@ -64,6 +64,11 @@ namespace Minevio.Tests
                 Assert.EndsWith("user_pref(\"extensions.jiveanywhere.lockDefaultConnection\", \"true\");\n"
                     + "user_pref(\"extensions.jiveanywhere.connections\", \"[{\\\"serverUrl\\\":\\\"http://community.example\\\",\\\"instanceName\\\":\\\"Community\\\",\\\"colorIndex\\\":0}]\");\n", Prefs(profile));
             }
+
+            // A backslash in a value survives the JSON's and the prefs' escaping (Mono splits the arguments as a shell does)
+            File.Delete(Path.Combine(Profiles, "a.default", "extensions", "jiveanywhere@garbelor.com.xpi"));
+            Setup(@"serverUrl=http://community.example\\jive ie=0 firefox=1 remove=0");
+            Assert.Contains(@"http://community.example\\\\jive", Prefs("a.default"));
         }
 
         [Fact]

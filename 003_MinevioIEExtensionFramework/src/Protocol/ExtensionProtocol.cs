@@ -35,7 +35,8 @@ namespace Minevio.IEExtensionFramework.Protocol
                 if (url.StartsWith(baseUrl, StringComparison.OrdinalIgnoreCase))
                 {
                     string relativePath = url.Substring(baseUrl.Length).Split('?', '#')[0];
-                    return _metadata.ExtensionPath + "\\" + Uri.UnescapeDataString(relativePath).Replace("/", "\\");
+                    string path = Path.GetFullPath(_metadata.ExtensionPath + "\\" + Uri.UnescapeDataString(relativePath).Replace("/", "\\"));
+                    return path.StartsWith(Path.GetFullPath(_metadata.ExtensionPath + "\\"), StringComparison.OrdinalIgnoreCase) ? path : null;
                 }
             }
             return null;
