@@ -131,19 +131,19 @@ namespace SetupHelper
 				// Check each directory inside the profile directories for an extensions folder.
 				foreach (string dir in Directory.GetDirectories(dataRoot))
 				{
-					string path2 = dir + @"\extensions\";
-					string filePath2 = path2 + extensionId + ".xpi";
+					string extensionsPath = dir + @"\extensions\";
+					string filePath = extensionsPath + extensionId + ".xpi";
 					
-					if (!File.Exists(filePath2))
+					if (!File.Exists(filePath))
 					{
 						// Create an extensions folder if one does not exist
-						if (!Directory.Exists(path2))
+						if (!Directory.Exists(extensionsPath))
 						{
-							Directory.CreateDirectory(path2);
+							Directory.CreateDirectory(extensionsPath);
 						}
 
 						// Copy resource file into directory.
-						File.Copy(path, filePath2, true);
+						File.Copy(path, filePath, true);
 						installed = true;
 					}
 				}
