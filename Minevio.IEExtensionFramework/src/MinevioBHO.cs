@@ -71,7 +71,7 @@ namespace Minevio.IEExtensionFramework
             _blacklistedUrls = !string.IsNullOrEmpty(blackListedUrls) ? blackListedUrls.Split(';') : new string[0];
 
             // setup the extension storage path, and check if it is a static location
-            bool isInt = InitiateExtensionPath();
+            bool isDefaultPath = InitiateExtensionPath();
 
             // Load pre-packaged version if exists
             PackageVersion = GetPackageVersion();
@@ -80,7 +80,7 @@ namespace Minevio.IEExtensionFramework
             CheckNewAssemblyInstalled();
 
             // Extract static zip package
-            if (isInt)
+            if (isDefaultPath)
                 ExtractStaticPackage();
 
             // Web browser events
@@ -492,8 +492,7 @@ namespace Minevio.IEExtensionFramework
 
                 if (!IsContentUrl(pageDoc.url)) // content url's are allready loaded
                 {
-                    string jQuery = Resources.jquery;
-                    pageWindow.execScript(jQuery, "JScript");
+                    pageWindow.execScript(Resources.jquery, "JScript");
 
                     // inject loaded script SCRIPT tag...
                     string scriptTagContent = LoadContentFile("InjectedScript.js");
@@ -545,13 +544,13 @@ namespace Minevio.IEExtensionFramework
                 {
                     case "getVersionInfo":
                         {
-                            string newClientVersion = LoadUserValue("__ClientUpdateUrl");
+                            string newClientUrl = LoadUserValue("__ClientUpdateUrl");
                             e.Result = new
                             {
                                 clientVersion = AssemblyVersion.ToString(),
                                 packageVersion = PackageVersion.ToString(),
-                                newClientUrl = newClientVersion,
-                                newVersionAvailable = !string.IsNullOrEmpty(newClientVersion),
+                                newClientUrl,
+                                newVersionAvailable = !string.IsNullOrEmpty(newClientUrl),
                                 isUpdateDisabled = _isUpdateDisabled,
                                 lastSuccessfulUpdateCheck = LoadUserValue("__LastSuccessfulUpdateCheck"),
                                 buttonText = Manifest != null ? Manifest.ButtonText : ""
@@ -597,7 +596,7 @@ namespace Minevio.IEExtensionFramework
             }
             else if (e.CommandName == "getPageInfo")
             {
-                var pageData = new
+                e.Result = new
                     {
                         url = Browser.LocationURL,
                         baseAddress = GetBaseAddressForUrl(e.SourceWindow.document.url),
@@ -605,7 +604,6 @@ namespace Minevio.IEExtensionFramework
                         isTrustedContext = e.SourceId == "page",
                         promptsEnabled = e.SourceId == "page" && !IsContentUrl(e.SourceWindow.document.url)
                     };
-                e.Result = pageData;
             }
             else if (e.CommandName == "setFocusState" && e.SourceId == "page")
             {
@@ -642,9 +640,8 @@ namespace Minevio.IEExtensionFramework
             {
                 throw new Exception("The browser object has not been initiated yet.");
             }
-            int openTabInBackgroundFlag = openTabInBackground ? 4096 : 2048;
             object navigateUrl = url;
-            object navigateFlags = openTabInBackgroundFlag;
+            object navigateFlags = openTabInBackground ? 4096 : 2048;
             object targetFrameName = "_blank";
             object postData = null;
             object headers = null;
